@@ -7,7 +7,8 @@ public static class AnsiConsole
     // Download tasks report progress and warnings at the same time, so every write takes the lock
     private static readonly object Gate = new();
     private static bool _color = true;
-    private static int _progressLength = -1;
+    // Length of the open progress line; 0 when none is open, as a drawn line is never empty
+    private static int _progressLength;
 
     public static void DisableColor() => _color = false;
 
@@ -28,7 +29,7 @@ public static class AnsiConsole
         lock (Gate)
         {
             // Padding wipes the tail of a longer previous line
-            Console.Out.Write("\r" + line.PadRight(Math.Max(_progressLength, 0)));
+            Console.Out.Write("\r" + line.PadRight(_progressLength));
             Console.Out.Flush();
             _progressLength = line.Length;
         }
@@ -53,9 +54,9 @@ public static class AnsiConsole
 
     private static void CloseProgress()
     {
-        if (_progressLength < 0)
+        if (_progressLength == 0)
             return;
         Console.Out.WriteLine();
-        _progressLength = -1;
+        _progressLength = 0;
     }
 }
