@@ -41,7 +41,19 @@ public sealed class FileDownloader : IDisposable
         var totalBytes = files.Sum(f => f.Size);
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct);
 
-        var tasks = files.Select(entry => DownloadOneAsync(entry, gameFolder, totalBytes, files.Count, linked.Token)).ToList();
+        var tasks = files.Select(async entry =>
+        {
+            try
+            {
+                await DownloadOneAsync(entry, gameFolder, totalBytes, files.Count, linked.Token).ConfigureAwait(false);
+            }
+            catch
+            {
+                // WhenAll throws only once every task has ended, so the failing task cancels the rest itself
+                linked.Cancel();
+                throw;
+            }
+        }).ToList();
 
         // Первый же обрыв отменяет всех остальных: одного не скачать — нет смысла тянуть остальные
         Exception? failure = null;
@@ -103,6 +115,8 @@ public sealed class FileDownloader : IDisposable
                     Interlocked.Increment(ref _filesDone);
                     return;
                 }
+                // The discarded attempt's bytes come off the count, so the retry doesn't count them twice
+                Interlocked.Add(ref _bytesDone, -new FileInfo(tmp).Length);
                 AnsiConsole.Warn($"Hash mismatch for {rel}, retrying ({attempt}/{MaxAttempts}).");
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -121,6 +135,7 @@ public sealed class FileDownloader : IDisposable
 
     private async Task DownloadToTmpAsync(string rel, string tmp, long totalBytes, int totalFiles, CancellationToken ct)
     {
+        long counted = 0;
         try
         {
             using var request = new HttpRequestMessage(HttpMethod.Get, BuildFileUrl(rel));
@@ -141,11 +156,13 @@ public sealed class FileDownloader : IDisposable
                     break;
                 await file.WriteAsync(buffer.AsMemory(0, read), ct).ConfigureAwait(false);
                 Interlocked.Add(ref _bytesDone, read);
+                counted += read;
                 ReportProgress(totalBytes, totalFiles);
             }
         }
         catch
         {
+            Interlocked.Add(ref _bytesDone, -counted);
             DeleteQuietly(tmp);
             throw;
         }

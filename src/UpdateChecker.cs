@@ -74,9 +74,9 @@ public static class UpdateChecker
         CancellationToken ct = default)
     {
         var plan = new UpdatePlan();
-        // Ordinal and case-sensitive, while exclusions match ignoring case; a file whose case
-        // differs from the manifest path shows up as both downloaded and deleted.
-        var manifestPaths = new HashSet<string>(StringComparer.Ordinal);
+        // Case is ignored, as in the exclusions: on a case-insensitive file system a local file
+        // whose case differs from the manifest path is that same file and must not be deleted.
+        var manifestPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         foreach (FileEntry entry in manifest.Files)
         {
@@ -136,8 +136,8 @@ public static class UpdateChecker
     }
 
     /// <summary>
-    /// Path-traversal protection: a path from the manifest must not contain "..". Normalizes
-    /// separators (\ → /) first, so "a\..\b" is caught just like "a/../b".
+    /// Path-traversal protection: a path from the manifest must not contain ".." or be rooted.
+    /// Normalizes separators (\ → /) first, so "a\..\b" is caught just like "a/../b".
     /// If a path is bad, an exception is thrown rather than silently fixed — the manifest comes
     /// from a server over the network. A leading '/' is stripped.
     /// </summary>
@@ -146,9 +146,10 @@ public static class UpdateChecker
         // Separators are normalized before the ".." check, so both "a\..\b" and "/a/../b" are
         // rejected.
         string unix = PathNormalizer.ToUnix(path).TrimStart('/');
-        // An empty path, e.g. "/" after trimming, would resolve to the game folder itself, so it
-        // is rejected too.
-        if (unix.Length == 0 || unix.Split('/').Any(segment => segment == ".."))
+        // An empty path, e.g. "/" after trimming, would resolve to the game folder itself, and a
+        // rooted one, e.g. "C:/x" on Windows, makes Path.Combine drop the game folder, so both are
+        // rejected too.
+        if (unix.Length == 0 || Path.IsPathRooted(unix) || unix.Split('/').Any(segment => segment == ".."))
         {
             throw new InvalidOperationException($"Invalid path in manifest: '{path}'");
         }

@@ -22,7 +22,7 @@ public static class AnsiConsole
 
     public static void Progress(int percent, string detail)
     {
-        // Retried downloads count their bytes again, so the percent can pass 100
+        // A server file larger than its declared size pushes the percent past 100
         percent = Math.Clamp(percent, 0, 100);
         var filled = percent * BarWidth / 100;
         var line = $"[{new string('#', filled)}{new string('-', BarWidth - filled)}] {percent,3}% {detail}";

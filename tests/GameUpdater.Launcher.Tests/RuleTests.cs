@@ -36,7 +36,7 @@ public sealed class RuleTests
     }
 
     [Fact]
-    public async Task DiffComparesHashesIgnoringCaseAndRejectsBadPaths()
+    public async Task DiffComparesHashesAndPathsIgnoringCaseAndRejectsBadPaths()
     {
         using var rig = new Rig();
         rig.WriteGameFile("same.txt", "abc");
@@ -53,6 +53,11 @@ public sealed class RuleTests
         var plan = await UpdateChecker.ComputeDiffAsync(manifest, rig.Game);
         Assert.Equal("edited.txt", Assert.Single(plan.ToDownload).Path);
         Assert.Empty(plan.ToDelete);
+
+        // On a case-insensitive file system this is the manifest's own file
+        rig.WriteGameFile("data/readme.txt", "abc");
+        manifest.Files.Add(new FileEntry { Path = "Data/Readme.txt", Size = 3, Hash = Rig.Md5("abc") });
+        Assert.Empty((await UpdateChecker.ComputeDiffAsync(manifest, rig.Game)).ToDelete);
 
         manifest.Files.Add(new FileEntry { Path = "a/../../evil" });
         await Assert.ThrowsAsync<InvalidOperationException>(() => UpdateChecker.ComputeDiffAsync(manifest, rig.Game));
