@@ -1,8 +1,6 @@
 using System.ComponentModel;
 using System.Globalization;
-using System.Net.Http;
 using System.Text.Json;
-using GameUpdater.Launcher;
 using GameUpdater.Shared;
 using GameUpdater.Shared.Models;
 
@@ -213,9 +211,9 @@ internal static class Program
                 {
                     // Types come from the source-generated context rather than reflection, so
                     // every T passed here must be registered in LauncherJsonContext.
-                    var t = GameUpdater.Launcher.LauncherJsonContext.Default.GetTypeInfo(typeof(T))
+                    var t = LauncherJsonContext.Default.GetTypeInfo(typeof(T))
                             ?? throw new InvalidOperationException(
-                                $"Type {typeof(T).Name} is not registered in {nameof(GameUpdater.Launcher.LauncherJsonContext)}.");
+                                $"Type {typeof(T).Name} is not registered in {nameof(LauncherJsonContext)}.");
                     // The JSON literal "null" deserializes to null and is reported as an empty
                     // response.
                     return (T)(JsonSerializer.Deserialize(json, t) ?? throw new InvalidOperationException($"Empty response from {url}."));
