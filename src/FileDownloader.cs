@@ -11,10 +11,7 @@ public sealed class DownloadStats
     public TimeSpan Elapsed { get; init; }
 }
 
-public sealed class DownloadFailedException(string path, Exception? inner) : Exception($"Failed to download {path}.", inner)
-{
-    private readonly string _path = path;
-}
+public sealed class DownloadFailedException(string path, Exception? inner) : Exception($"Failed to download {path}.", inner) { }
 
 public sealed class FileDownloader : IDisposable
 {
