@@ -211,12 +211,12 @@ internal static class Program
                 {
                     // Types come from the source-generated context rather than reflection, so
                     // every T passed here must be registered in LauncherJsonContext.
-                    var t = LauncherJsonContext.Default.GetTypeInfo(typeof(T))
+                    var typeInfo = LauncherJsonContext.Default.GetTypeInfo(typeof(T))
                             ?? throw new InvalidOperationException(
                                 $"Type {typeof(T).Name} is not registered in {nameof(LauncherJsonContext)}.");
                     // The JSON literal "null" deserializes to null and is reported as an empty
                     // response.
-                    return (T)(JsonSerializer.Deserialize(json, t) ?? throw new InvalidOperationException($"Empty response from {url}."));
+                    return (T)(JsonSerializer.Deserialize(json, typeInfo) ?? throw new InvalidOperationException($"Empty response from {url}."));
                 }
                 catch (JsonException ex)
                 {
@@ -248,7 +248,7 @@ internal static class Program
         // never counts as too old.
         return Version.TryParse(appVersion, out Version? current)
                && Version.TryParse(minVersion, out Version? required)
-               && current! < required!;
+               && current < required;
     }
 
     private static void CleanupTmpFiles(string? gameFolder)

@@ -241,7 +241,7 @@ public static class UpdateChecker
                 default:
                     // Everything else is matched literally, e.g. '.' in "*.log" does not act as a
                     // regex wildcard.
-                    sb.Append(Regex.Escape(pattern[i].ToString()));
+                    sb.Append(Regex.Escape(c.ToString()));
                     break;
             }
         }
