@@ -65,7 +65,6 @@ public sealed class FileDownloader : IDisposable
         catch (Exception ex)
         {
             failure = ex;
-            linked.Cancel();
         }
 
         if (failure != null)
